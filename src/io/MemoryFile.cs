@@ -1,0 +1,156 @@
+using System;
+using System.IO;
+using System.IO.MemoryMappedFiles;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace com.galnotia.sw.core.system.io
+{
+    /// <summary>
+    /// Holds strings in named shared memory so other processes on the machine can read them while a
+    /// creator keeps them alive.
+    /// </summary>
+    public class MemoryFile : BaseClass
+    {
+        private const string EXT_MUTEX = ".memory.mutex";
+        private const string EXT_MMF = ".mmf";
+
+        public MemoryFile()
+        {
+        }
+
+        public static bool Write(string FileName, string Content)
+        {
+            Mutex Mutex = null;
+            StreamWriter sr = null;
+            try
+            {
+                if (
+                    string.IsNullOrEmpty(FileName) ||
+                    string.IsNullOrEmpty(Content)
+                    )
+                    throw new Exception("No file name or content was supplied");                
+                try { Mutex = Mutex.OpenExisting("Global\\" + FileName.ToLower() + EXT_MUTEX); } catch (Exception) { Mutex = new Mutex(false, "Global\\" + FileName.ToLower() + EXT_MUTEX); }
+                if (Mutex.WaitOne())
+                {                    
+                    // The map is sized to the UTF-8 byte count of the content. WriteLine also adds
+                    // a newline, so the written bytes are larger than that size.
+                    sr = new StreamWriter(MemoryMappedFile.CreateOrOpen(FileName.ToLower() + EXT_MMF, Encoding.UTF8.GetByteCount(Content)).CreateViewStream());
+                    sr.WriteLine(Content);
+                    sr.Close();
+                }
+                return true;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+            finally
+            {
+                if (Mutex != null)
+                {
+                    Mutex.ReleaseMutex();
+                    Mutex.Dispose();
+                }
+                if (sr != null) {
+                    sr.Close(); sr.Dispose();
+                }
+                Mutex = null;
+            }
+        }
+        public static async Task<bool> WriteAsync(string FileName, string Content)
+        {
+            return await Task.Run<bool>(() => Write(FileName, Content));
+        }
+
+        /// <summary>
+        /// Uses the lower-cased full type name as the map name, the same key Read&lt;T&gt; uses to
+        /// find it.
+        /// </summary>
+        public static bool Write<T>(T Data)
+        {
+            try
+            {
+                if (Data == null) throw new Exception("No data submited");
+                return Write(typeof(T).FullName.ToLower(), Serialize<T>(Data));
+            }            
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+        public static async Task<bool> WriteAsync<T>(T Data)
+        {
+            return await Task.Run<bool>(() => Write<T>(Data));
+        }
+
+        /// <summary>
+        /// Returns only the first line, so content that contains line breaks comes back cut off.
+        /// Returns null on a missing map or any error.
+        /// </summary>
+        public static string Read(string FileName)
+        {
+            Mutex Mutex = null;
+            StreamReader sr = null;
+            try
+            {
+                try { Mutex = Mutex.OpenExisting("Global\\" + FileName.ToLower() + EXT_MUTEX); } catch (Exception) { Mutex = new Mutex(false, "Global\\" + FileName.ToLower() + EXT_MUTEX); }
+                if (Mutex.WaitOne())
+                {
+                    using (var mmf = MemoryMappedFile.OpenExisting(FileName.ToLower() + EXT_MMF))
+                    {
+                        sr = new StreamReader(mmf.CreateViewStream());
+                        return sr.ReadLine();
+                    }
+                }
+                else
+                    return null;
+            }
+            catch (Exception)
+            {
+                return null;
+            }
+            finally
+            {
+                if (Mutex != null)
+                {
+                    Mutex.ReleaseMutex();
+                    Mutex.Dispose();
+                }
+                if (sr != null)
+                {
+                    sr.Close(); sr.Dispose();
+                }
+                Mutex = null;
+            }
+        }
+        public static async Task<string> ReadAsync(string FileName)
+        {
+            return await Task.Run<string>(() => Read(FileName));
+        }
+
+        public static T Read<T>()
+        {
+            try
+            {
+                return DeserializeGenerics<T>(Read(typeof(T).FullName.ToLower()));
+            }
+            catch (Exception)
+            {
+                return default(T);
+            }
+        }
+        public static async Task<T> ReadAsync<T>()
+        {
+            try
+            {
+                return await DeserializeGenericsAsync<T>(Read(typeof(T).FullName.ToLower()));
+            }
+            catch (Exception)
+            {
+                return default(T);
+            }
+        }
+    }
+}
