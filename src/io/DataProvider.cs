@@ -392,7 +392,7 @@ namespace com.galnotia.sw.core.system.io
         private async Task<bool> SaveToLocalAsync(string FileName, string Path = "", params object[] Args)
         {
             string Path1 = System.IO.Path.Combine(this.Path, Path, FileName);
-            if (!Directory.Exists(System.IO.Path.Combine(this.Path, Path)))
+            if (!System.IO.Directory.Exists(System.IO.Path.Combine(this.Path, Path)))
             {
                 System.IO.Directory.CreateDirectory(System.IO.Path.Combine(this.Path, Path));
             }
@@ -652,7 +652,7 @@ namespace com.galnotia.sw.core.system.io
 
         private int FilesCountFromLocal(string Path)
         {
-            var ListOfFile = Directory.EnumerateFiles(Path);
+            var ListOfFile = System.IO.Directory.EnumerateFiles(System.IO.Path.Combine(this.Path, Path));
 
             if (ListOfFile == null || (ListOfFile != null && ListOfFile.Count() == 0))
             {
