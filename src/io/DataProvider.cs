@@ -83,6 +83,7 @@ namespace com.galnotia.sw.core.system.io
 
         public async Task<bool> DeleteAsync(string FileName, string Path = "")
         {
+            Path = System.IO.Path.Combine(this.Path, Path);
             switch (Provider)
             {
                 case ProviderEnum.FTP:
@@ -638,7 +639,7 @@ namespace com.galnotia.sw.core.system.io
             {
                 sftpClient.Connect();
 
-                var ListOfFiles = sftpClient.ListDirectory(System.IO.Path.Combine(this.Path, Path).Replace("\\", "/")).Select(s => s.FullName).ToList();
+                var ListOfFiles = sftpClient.ListDirectory(System.IO.Path.Combine(this.Path, Path).Replace("\\", "/")).Where(s => s.IsRegularFile).Select(s => s.FullName).ToList();
 
                 sftpClient.Disconnect();
 
