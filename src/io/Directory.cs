@@ -99,9 +99,8 @@ namespace com.galnotia.sw.core.system.io
                     // The check keeps a missing folder from raising; deleting a folder that is not
                     // there counts as done.
                     if (tempDirectory.Exists) tempDirectory.Delete(Recursive);
-                    // Exists is read from the state captured when the DirectoryInfo was built and
-                    // is not refreshed after Delete.
-                    return tempDirectory.Exists;
+                    // True when the folder is gone.
+                    return !System.IO.Directory.Exists(tempDirectory.FullName);
                 }
                 else
                     return true;

@@ -29,7 +29,7 @@ namespace com.galnotia.sw.core.system.io
                 if (!string.IsNullOrEmpty(FileName)) fi = new FileInfo(new FileInfo(FileName).FullName + fi.Extension);
                 // Replaces the ".ajson" suffix with the given extension, so the extension must be
                 // passed without a leading dot.
-                if (!string.IsNullOrEmpty(FileExtension)) fi = new FileInfo(System.IO.Path.Combine(fi.Directory.FullName, fi.FullName.Substring(0, fi.Name.Length - fi.Extension.Length)) + "." + FileExtension);
+                if (!string.IsNullOrEmpty(FileExtension)) fi = new FileInfo(System.IO.Path.Combine(fi.Directory.FullName, fi.Name.Substring(0, fi.Name.Length - fi.Extension.Length)) + "." + FileExtension);
                 return com.galnotia.sw.core.system.io.File.Write(fi.FullName, SerializeAllBytes<T>(Entity));
             }
             catch (Exception)
@@ -50,7 +50,7 @@ namespace com.galnotia.sw.core.system.io
                     throw new Exception("No Entity was supplied");
                 fi = new FileInfo(typeof(T).FullName.ToLower() + ".ajson");
                 if (!string.IsNullOrEmpty(FileName)) fi = new FileInfo(new FileInfo(FileName).FullName + fi.Extension);
-                if (!string.IsNullOrEmpty(FileExtension)) fi = new FileInfo(System.IO.Path.Combine(fi.Directory.FullName, fi.FullName.Substring(0, fi.Name.Length - fi.Extension.Length)) + "." + FileExtension);
+                if (!string.IsNullOrEmpty(FileExtension)) fi = new FileInfo(System.IO.Path.Combine(fi.Directory.FullName, fi.Name.Substring(0, fi.Name.Length - fi.Extension.Length)) + "." + FileExtension);
                 return await com.galnotia.sw.core.system.io.File.WriteAsync(fi.FullName, await SerializeAllBytesAsync<T>(Entity));
             }
             catch (Exception)
@@ -74,15 +74,15 @@ namespace com.galnotia.sw.core.system.io
                 fi = new FileInfo(typeof(T).FullName.ToLower() + ".ajson");
                 if (!string.IsNullOrEmpty(FileName))
                 {
-                    // First tries "<FileName>.ajson". If that file is absent, FileName plus
-                    // ".ajson" is treated as a folder and the type-named file is looked up inside
-                    // it.
-                    if (System.IO.File.Exists(new FileInfo(FileName).FullName + fi.Extension))
+                    // First tries "<FileName>.ajson", or "<FileName>.<FileExtension>" as Write names
+                    // it. If neither applies, FileName plus ".ajson" is treated as a folder and the
+                    // type-named file is looked up inside it.
+                    if (!string.IsNullOrEmpty(FileExtension) || System.IO.File.Exists(new FileInfo(FileName).FullName + fi.Extension))
                         fi = new FileInfo(new FileInfo(FileName).FullName + fi.Extension);
                     else
                         fi = new FileInfo(System.IO.Path.Combine(new FileInfo(FileName + fi.Extension).FullName, fi.Name));
                 }
-                if (!string.IsNullOrEmpty(FileExtension)) fi = new FileInfo(System.IO.Path.Combine(fi.Directory.FullName, fi.FullName.Substring(0, fi.Name.Length - fi.Extension.Length)) + "." + FileExtension);
+                if (!string.IsNullOrEmpty(FileExtension)) fi = new FileInfo(System.IO.Path.Combine(fi.Directory.FullName, fi.Name.Substring(0, fi.Name.Length - fi.Extension.Length)) + "." + FileExtension);
                 if (!System.IO.File.Exists(fi.FullName)) throw new Exception("File does not exists");
                 return DeserializeGenerics<T>(com.galnotia.sw.core.system.io.File.Read(fi.FullName));
             }
@@ -107,12 +107,12 @@ namespace com.galnotia.sw.core.system.io
                 fi = new FileInfo(typeof(T).FullName.ToLower() + ".ajson");
                 if (!string.IsNullOrEmpty(FileName))
                 {
-                    if (System.IO.File.Exists(new FileInfo(FileName).FullName + fi.Extension))
+                    if (!string.IsNullOrEmpty(FileExtension) || System.IO.File.Exists(new FileInfo(FileName).FullName + fi.Extension))
                         fi = new FileInfo(new FileInfo(FileName).FullName + fi.Extension);
                     else
                         fi = new FileInfo(System.IO.Path.Combine(new FileInfo(FileName + fi.Extension).FullName, fi.Name));
                 }
-                if (!string.IsNullOrEmpty(FileExtension)) fi = new FileInfo(System.IO.Path.Combine(fi.Directory.FullName, fi.FullName.Substring(0, fi.Name.Length - fi.Extension.Length)) + "." + FileExtension);
+                if (!string.IsNullOrEmpty(FileExtension)) fi = new FileInfo(System.IO.Path.Combine(fi.Directory.FullName, fi.Name.Substring(0, fi.Name.Length - fi.Extension.Length)) + "." + FileExtension);
                 if (!System.IO.File.Exists(fi.FullName)) throw new Exception("File does not exists");
                 return await DeserializeGenericsAsync<T>(await com.galnotia.sw.core.system.io.File.ReadAsync(fi.FullName));
             }

@@ -153,7 +153,8 @@ namespace com.galnotia.sw.core.system.io
                     using (var fs = new FileStream(fi.FullName, Append ? FileMode.Append : Overwrite ? FileMode.Create : FileMode.CreateNew, Append ? FileAccess.Write : FileAccess.ReadWrite))
                     {
                         if (!Append) fs.Position = 0;
-                        await fs.WriteAsync(Content, 0, Content.Length); await fs.FlushAsync();
+                        // Written without await, so the mutex is released by the thread that took it.
+                        fs.Write(Content, 0, Content.Length); fs.Flush();
                     }
                 }
                 return true;
@@ -338,8 +339,7 @@ namespace com.galnotia.sw.core.system.io
         }
 
         /// <summary>
-        /// Stored under the runtime type name, while ConfigRead uses the static type T. Writing a
-        /// derived instance therefore produces a file that ConfigRead&lt;Base&gt; will not find.
+        /// Stored under the name of T, the same name ConfigRead&lt;T&gt; reads.
         /// </summary>
         public static bool ConfigWrite<T>(T Entity)
         {
@@ -347,7 +347,7 @@ namespace com.galnotia.sw.core.system.io
             {
                 if (Entity == null)
                     throw new Exception("No object was supplied");
-                return Write(Entity.GetType().FullName.ToLower() + ".acfg", Serialize<T>(Entity));
+                return Write(typeof(T).FullName.ToLower() + ".acfg", Serialize<T>(Entity));
             }
             catch (Exception)
             {

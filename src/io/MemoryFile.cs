@@ -15,6 +15,10 @@ namespace com.galnotia.sw.core.system.io
     {
         private const string EXT_MUTEX = ".memory.mutex";
         private const string EXT_MMF = ".mmf";
+        /// <summary>
+        /// The maps that Write made, held open so that their content outlives the call.
+        /// </summary>
+        private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, MemoryMappedFile> Maps = new System.Collections.Concurrent.ConcurrentDictionary<string, MemoryMappedFile>();
 
         public MemoryFile()
         {
@@ -34,10 +38,10 @@ namespace com.galnotia.sw.core.system.io
                 try { Mutex = Mutex.OpenExisting("Global\\" + FileName.ToLower() + EXT_MUTEX); } catch (Exception) { Mutex = new Mutex(false, "Global\\" + FileName.ToLower() + EXT_MUTEX); }
                 if (Mutex.WaitOne())
                 {                    
-                    // The map is sized to the UTF-8 byte count of the content. WriteLine also adds
-                    // a newline, so the written bytes are larger than that size.
-                    sr = new StreamWriter(MemoryMappedFile.CreateOrOpen(FileName.ToLower() + EXT_MMF, Encoding.UTF8.GetByteCount(Content)).CreateViewStream());
-                    sr.WriteLine(Content);
+                    // The map holds the UTF-8 bytes of the content and a closing NUL, which ends
+                    // the content for Read.
+                    sr = new StreamWriter((Maps[FileName.ToLower()] = MemoryMappedFile.CreateOrOpen(FileName.ToLower() + EXT_MMF, Encoding.UTF8.GetByteCount(Content) + 1)).CreateViewStream());
+                    sr.Write(Content + "\0");
                     sr.Close();
                 }
                 return true;
@@ -86,7 +90,7 @@ namespace com.galnotia.sw.core.system.io
         }
 
         /// <summary>
-        /// Returns only the first line, so content that contains line breaks comes back cut off.
+        /// Returns the whole content up to the closing NUL that Write stored.
         /// Returns null on a missing map or any error.
         /// </summary>
         public static string Read(string FileName)
@@ -101,7 +105,7 @@ namespace com.galnotia.sw.core.system.io
                     using (var mmf = MemoryMappedFile.OpenExisting(FileName.ToLower() + EXT_MMF))
                     {
                         sr = new StreamReader(mmf.CreateViewStream());
-                        return sr.ReadLine();
+                        return sr.ReadToEnd().Split('\0')[0];
                     }
                 }
                 else
