@@ -34,7 +34,9 @@ namespace com.galnotia.sw.core.system.tests
         [Fact]
         public async Task StoresFilesOnLocalDisk()
         {
-            await StoresFiles(new DataProvider("provider=local;path=" + Path.Combine(Path.GetTempPath(), "dp-" + Guid.NewGuid())));
+            var Folder = Path.Combine(Path.GetTempPath(), "dp-" + Guid.NewGuid());
+            await StoresFiles(new DataProvider("provider=local;path=" + Folder));
+            System.IO.Directory.Delete(Folder, true);
         }
 
         [Fact]

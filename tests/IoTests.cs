@@ -20,9 +20,14 @@ namespace com.galnotia.sw.core.system.tests
         public string Extra { get; set; }
     }
 
-    public class IoTests
+    public class IoTests : IDisposable
     {
         private readonly string Folder = System.IO.Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "io-" + Guid.NewGuid())).FullName;
+
+        public void Dispose()
+        {
+            System.IO.Directory.Delete(Folder, true);
+        }
 
         [Fact]
         public async Task WritesAndReadsFile()
