@@ -135,6 +135,8 @@ namespace com.galnotia.sw.core.system.tests
         {
             var Long = new string('a', 4096);
             Assert.True(MemoryFile.Write("io-tests", Long));
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
             Assert.Equal(Long, MemoryFile.Read("io-tests"));
             Assert.True(await MemoryFile.WriteAsync("io-tests", "a\nb"));
             Assert.Equal("a\nb", await MemoryFile.ReadAsync("io-tests"));
