@@ -41,6 +41,18 @@ namespace com.galnotia.sw.core.system.tests
             Assert.False(File.Write(Name, new byte[0]));
             Assert.True(File.Write(Name, "xy"));
             Assert.Equal("xy", File.Read(Name, null));
+
+            // While another holds the file's lock, Write waits and leaves the file as it is.
+            using (var Lock = new System.Threading.Mutex(false, "Global\\one.txt.file.mutex"))
+            {
+                Lock.WaitOne();
+                var Writing = Task.Run(() => File.Write(Name, "z"));
+                System.Threading.Thread.Sleep(300);
+                Assert.Equal("xy", System.IO.File.ReadAllText(Name));
+                Lock.ReleaseMutex();
+                Assert.True(Writing.Result);
+            }
+            Assert.Equal("z", File.Read(Name, null));
         }
 
         [Fact]

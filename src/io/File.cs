@@ -90,13 +90,12 @@ namespace com.galnotia.sw.core.system.io
                 fi = new FileInfo(FileName);
                 if (fi == null)
                     throw new Exception("FileName does not match valid conventions");
-                // The existing file is deleted before the mutex is taken, so this step is not
-                // protected by the lock.
-                if (Overwrite && !Append && System.IO.File.Exists(System.IO.Path.Combine(fi.FullName)))
-                    System.IO.File.Delete(System.IO.Path.Combine(fi.FullName));
                 try { Mutex = Mutex.OpenExisting("Global\\" + fi.Name.ToLower() + EXT_MUTEX); } catch (Exception) { Mutex = new Mutex(false, "Global\\" + fi.Name.ToLower() + EXT_MUTEX); }
                 if (Mutex.WaitOne())
                 {
+                    // The existing file is deleted under the lock, after any reader or writer is done.
+                    if (Overwrite && !Append && System.IO.File.Exists(System.IO.Path.Combine(fi.FullName)))
+                        System.IO.File.Delete(System.IO.Path.Combine(fi.FullName));
                     // Mode follows the flags: Append appends, Overwrite creates or truncates, and
                     // neither uses CreateNew, which fails if the file already exists.
                     using (var fs = new FileStream(fi.FullName, Append ? FileMode.Append : Overwrite ? FileMode.Create : FileMode.CreateNew, Append ? FileAccess.Write : FileAccess.ReadWrite))
@@ -145,11 +144,11 @@ namespace com.galnotia.sw.core.system.io
                 fi = new FileInfo(FileName);
                 if (fi == null)
                     throw new Exception("FileName does not match valid conventions");
-                if (Overwrite && !Append && System.IO.File.Exists(System.IO.Path.Combine(fi.FullName)))
-                    System.IO.File.Delete(System.IO.Path.Combine(fi.FullName));
                 try { Mutex = Mutex.OpenExisting("Global\\" + fi.Name.ToLower() + EXT_MUTEX); } catch (Exception) { Mutex = new Mutex(false, "Global\\" + fi.Name.ToLower() + EXT_MUTEX); }
                 if (Mutex.WaitOne())
                 {
+                    if (Overwrite && !Append && System.IO.File.Exists(System.IO.Path.Combine(fi.FullName)))
+                        System.IO.File.Delete(System.IO.Path.Combine(fi.FullName));
                     using (var fs = new FileStream(fi.FullName, Append ? FileMode.Append : Overwrite ? FileMode.Create : FileMode.CreateNew, Append ? FileAccess.Write : FileAccess.ReadWrite))
                     {
                         if (!Append) fs.Position = 0;
