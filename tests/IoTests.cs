@@ -146,12 +146,12 @@ namespace com.galnotia.sw.core.system.tests
         public async Task SharesStringAndObjectInMemory()
         {
             var Long = new string('a', 4096);
+            Assert.True(await MemoryFile.WriteAsync("io-tests", "a\nb"));
+            Assert.Equal("a\nb", await MemoryFile.ReadAsync("io-tests"));
             Assert.True(MemoryFile.Write("io-tests", Long));
             GC.Collect();
             GC.WaitForPendingFinalizers();
             Assert.Equal(Long, MemoryFile.Read("io-tests"));
-            Assert.True(await MemoryFile.WriteAsync("io-tests", "a\nb"));
-            Assert.Equal("a\nb", await MemoryFile.ReadAsync("io-tests"));
 
             Assert.True(MemoryFile.Write(new Item { Name = "Ann", Age = 31 }));
             Assert.Equal(31, (await MemoryFile.ReadAsync<Item>()).Age);

@@ -39,7 +39,9 @@ namespace com.galnotia.sw.core.system.io
                 if (Mutex.WaitOne())
                 {                    
                     // The map holds the UTF-8 bytes of the content and a closing NUL, which ends
-                    // the content for Read.
+                    // the content for Read. The map of an earlier Write is let go first, so that the
+                    // new map is sized to this content.
+                    if (Maps.TryRemove(FileName.ToLower(), out var OldMap)) OldMap.Dispose();
                     sr = new StreamWriter((Maps[FileName.ToLower()] = MemoryMappedFile.CreateOrOpen(FileName.ToLower() + EXT_MMF, Encoding.UTF8.GetByteCount(Content) + 1)).CreateViewStream());
                     sr.Write(Content + "\0");
                     sr.Close();
