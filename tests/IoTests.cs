@@ -137,9 +137,11 @@ namespace com.galnotia.sw.core.system.tests
             Assert.True(Entity.Write(Ann, Name));
             Assert.Equal(31, Entity.Read<Item>(Name).Age);
             Assert.True(await Entity.WriteAsync(Ann, Name, "json"));
+            Assert.True(Entity.Write(new Item { Name = "Bob" }, Name, "txt"));
             System.IO.File.Delete(Name + ".ajson");
             Assert.True(System.IO.File.Exists(Name + ".json"));
             Assert.Equal("Ann", (await Entity.ReadAsync<Item>(Name, "json")).Name);
+            Assert.Equal("Bob", Entity.Read<Item>(Name, "txt").Name);
         }
 
         [Fact]
