@@ -61,6 +61,9 @@ namespace com.galnotia.sw.core.system.tests
             Assert.Equal("secret", Provider.Password);
             Assert.Equal("/data", Provider.Path);
             Assert.Equal("", new DataProvider("provider=local").ExtractValueForKey("path"));
+            Provider = new DataProvider("provider=sftp;password=a=b;path=/one;path=/two");
+            Assert.Equal("a=b", Provider.Password);
+            Assert.Equal("/two", Provider.Path);
             Assert.Throws<ArgumentException>(() => new DataProvider(""));
         }
     }

@@ -741,8 +741,9 @@ namespace com.galnotia.sw.core.system.io
                     return string.Empty;
                 }
 
-                string Parameter = Parameters.SingleOrDefault(x => x.ToLowerInvariant().StartsWith(Key.ToLowerInvariant()));
-                var Value = Parameter.Split('=');
+                // The last of a repeated key counts; a value may hold "=".
+                string Parameter = Parameters.LastOrDefault(x => x.ToLowerInvariant().StartsWith(Key.ToLowerInvariant()));
+                var Value = Parameter.Split(new[] { '=' }, 2);
                 if (Value.Length != 2)
                 {
                     throw new ArgumentException("Invalid " + Key + " formatting. Passed: " + Parameter);
