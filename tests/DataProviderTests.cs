@@ -49,6 +49,8 @@ namespace com.galnotia.sw.core.system.tests
         public async Task StoresFilesOverSftp()
         {
             await StoresFiles(new DataProvider(Server("SFTP_CONNECTION")));
+            var Impostor = new DataProvider(Server("SFTP_CONNECTION").Replace("fingerprint=", "fingerprint=x"));
+            await Assert.ThrowsAsync<Renci.SshNet.Common.SshConnectionException>(() => Impostor.DirectoryExistsAsync("sub"));
         }
 
         [Fact]

@@ -41,5 +41,6 @@ Pids+=($!)
 WaitFor "$FtpPort"
 WaitFor "$SshPort"
 export FTP_CONNECTION="provider=ftp;host=127.0.0.1;port=$FtpPort;username=$User;password=$Password;path=/data"
-export SFTP_CONNECTION="provider=sftp;host=127.0.0.1;port=$SshPort;username=$User;password=$Password;path=$Work/sftp/data"
+Fingerprint=$(ssh-keygen -l -f "$Work/host_key.pub" | cut -d' ' -f2)
+export SFTP_CONNECTION="provider=sftp;host=127.0.0.1;port=$SshPort;username=$User;password=$Password;path=$Work/sftp/data;fingerprint=$Fingerprint"
 dotnet test tests/Tests.csproj "$@"

@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.FtpClient;
 using System.Threading.Tasks;
 using Renci.SshNet;
+using Renci.SshNet.Common;
 
 namespace com.galnotia.sw.core.system.io
 {
@@ -205,6 +206,7 @@ namespace com.galnotia.sw.core.system.io
 
             using (var sftpClient = new SftpClient(Host, int.Parse(Port), Username, Password))
             {
+                sftpClient.HostKeyReceived += CheckHostKey;
                 sftpClient.Connect();
 
                 sftpClient.Delete(System.IO.Path.Combine(Path, FileName).Replace("\\", "/"));
@@ -341,6 +343,7 @@ namespace com.galnotia.sw.core.system.io
 
             using (var sftpClient = new SftpClient(Host, int.Parse(Port), Username, Password))
             {
+                sftpClient.HostKeyReceived += CheckHostKey;
                 sftpClient.Connect();
 
                 if (!sftpClient.Exists(System.IO.Path.Combine(this.Path, Path).Replace("\\", "/")))
@@ -348,6 +351,7 @@ namespace com.galnotia.sw.core.system.io
                     //Create directory using ssh
                     using (var sshClient = new SshClient(Host, int.Parse(Port), Username, Password))
                     {
+                        sshClient.HostKeyReceived += CheckHostKey;
                         sshClient.Connect();
                         sshClient.RunCommand(string.Concat("mkdir -p '", System.IO.Path.Combine(this.Path, Path).Replace("\\", "/").Replace("'", "'\\''"), "'"));
                         sshClient.Disconnect();
@@ -520,6 +524,7 @@ namespace com.galnotia.sw.core.system.io
 
                 using (var sftpClient = new SftpClient(Host, int.Parse(Port), Username, Password))
                 {
+                    sftpClient.HostKeyReceived += CheckHostKey;
                     sftpClient.Connect();
 
                     if (!sftpClient.Exists(Path1))
@@ -549,6 +554,7 @@ namespace com.galnotia.sw.core.system.io
 
                 using (var sftpClient = new SftpClient(Host, int.Parse(Port), Username, Password))
                 {
+                    sftpClient.HostKeyReceived += CheckHostKey;
                     sftpClient.Connect();
 
                     if (!sftpClient.Exists(Path1))
@@ -637,6 +643,7 @@ namespace com.galnotia.sw.core.system.io
 
             using (var sftpClient = new SftpClient(Host, int.Parse(Port), Username, Password))
             {
+                sftpClient.HostKeyReceived += CheckHostKey;
                 sftpClient.Connect();
 
                 var ListOfFiles = sftpClient.ListDirectory(System.IO.Path.Combine(this.Path, Path).Replace("\\", "/")).Where(s => s.IsRegularFile).Select(s => s.FullName).ToList();
@@ -694,6 +701,7 @@ namespace com.galnotia.sw.core.system.io
 
             using (var sftpClient = new SftpClient(Host, int.Parse(Port), Username, Password))
             {
+                sftpClient.HostKeyReceived += CheckHostKey;
                 sftpClient.Connect();
 
                 var Value = sftpClient.Exists(System.IO.Path.Combine(this.Path, Path).Replace("\\", "/"));
@@ -706,6 +714,15 @@ namespace com.galnotia.sw.core.system.io
         private bool DirectoryExistsFromLocal(string Path)
         {
             return System.IO.Directory.Exists(System.IO.Path.Combine(this.Path, Path));
+        }
+
+        /// <summary>
+        /// Trusts an SSH server only when its host key has the SHA256 fingerprint that the connection
+        /// string gives under fingerprint, as ssh-keygen -l prints it (SHA256:...).
+        /// </summary>
+        private void CheckHostKey(object Sender, HostKeyEventArgs HostKey)
+        {
+            HostKey.CanTrust = ExtractValueForKey("fingerprint") == "SHA256:" + HostKey.FingerPrintSHA256;
         }
 
         private ProviderEnum ExtractProvider()
