@@ -53,7 +53,7 @@ namespace com.galnotia.sw.core.system.linq.expressions.expression
             {
                 return new JsonSerializerSettings
                 {
-                    TypeNameHandling = TypeNameHandling.Objects,
+                    TypeNameHandling = TypeNameHandling.None,
                     Converters = { new ExpressionJsonConverter(Assembly.GetAssembly(typeof(T))) }
                 };
             });
