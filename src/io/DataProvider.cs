@@ -275,7 +275,7 @@ namespace com.galnotia.sw.core.system.io
         {
             string Host = this.Host;
             string Port = this.Port;
-            string Path1 = System.IO.Path.Combine(this.Path, Path, FileName).Replace("\\", "/");
+            string FilePath = System.IO.Path.Combine(this.Path, Path, FileName).Replace("\\", "/");
             string Username = this.Username;
             string Password = this.Password;
 
@@ -306,7 +306,7 @@ namespace com.galnotia.sw.core.system.io
                     var FileData = Args[0] as Stream;
 
                     //Save Data to File
-                    using (WriteStream = FtpClient.OpenWrite(Path1, FtpDataType.Binary))
+                    using (WriteStream = FtpClient.OpenWrite(FilePath, FtpDataType.Binary))
                     {
                         FileData.Seek(0, SeekOrigin.Begin);
                         await FileData.CopyToAsync(WriteStream);
@@ -320,7 +320,7 @@ namespace com.galnotia.sw.core.system.io
                     var FileData = Args[0] as Byte[];
 
                     //Save Data to File
-                    using (WriteStream = FtpClient.OpenWrite(Path1, FtpDataType.Binary))
+                    using (WriteStream = FtpClient.OpenWrite(FilePath, FtpDataType.Binary))
                     {
                         await WriteStream.WriteAsync(FileData, 0, FileData.Length);
                         return true;
@@ -337,7 +337,7 @@ namespace com.galnotia.sw.core.system.io
         {
             string Host = this.Host;
             string Port = this.Port;
-            string Path1 = System.IO.Path.Combine(this.Path, Path, FileName).Replace("\\", "/");
+            string FilePath = System.IO.Path.Combine(this.Path, Path, FileName).Replace("\\", "/");
             string Username = this.Username;
             string Password = this.Password;
 
@@ -371,7 +371,7 @@ namespace com.galnotia.sw.core.system.io
                     var FileData = Args[0] as Stream;
 
                     //Save Data to File
-                    sftpClient.UploadFile(FileData, Path1, true);
+                    sftpClient.UploadFile(FileData, FilePath, true);
                     return true;
                 }
                 else if (Args[0].GetType() == typeof(Byte[]))
@@ -380,10 +380,10 @@ namespace com.galnotia.sw.core.system.io
                     var FileData = Args[0] as Byte[];
 
                     //Save Data to File
-                    using (var FileData2 = new MemoryStream(FileData))
+                    using (var FileDataStream = new MemoryStream(FileData))
                     {
-                        sftpClient.UploadFile(FileData2, Path1, true);
-                        FileData2.Dispose();
+                        sftpClient.UploadFile(FileDataStream, FilePath, true);
+                        FileDataStream.Dispose();
                         return true;
                     }
                 }
@@ -396,12 +396,12 @@ namespace com.galnotia.sw.core.system.io
 
         private async Task<bool> SaveToLocalAsync(string FileName, string Path = "", params object[] Args)
         {
-            string Path1 = System.IO.Path.Combine(this.Path, Path, FileName);
+            string FilePath = System.IO.Path.Combine(this.Path, Path, FileName);
             if (!System.IO.Directory.Exists(System.IO.Path.Combine(this.Path, Path)))
             {
                 System.IO.Directory.CreateDirectory(System.IO.Path.Combine(this.Path, Path));
             }
-            using (var FileStream = new FileStream(Path1, FileMode.Create, FileAccess.Write, FileShare.None))
+            using (var FileStream = new FileStream(FilePath, FileMode.Create, FileAccess.Write, FileShare.None))
             {
                 //Save to File
                 if (Args.Length != 1)
@@ -442,7 +442,7 @@ namespace com.galnotia.sw.core.system.io
         {
             string Host = this.Host;
             string Port = this.Port;
-            string Path1 = System.IO.Path.Combine(this.Path, Path, FileName).Replace("\\", "/");
+            string FilePath = System.IO.Path.Combine(this.Path, Path, FileName).Replace("\\", "/");
             string Username = this.Username;
             string Password = this.Password;
 
@@ -454,12 +454,12 @@ namespace com.galnotia.sw.core.system.io
                 FtpClient.Credentials = new NetworkCredential(Username, Password);
                 FtpClient.Connect();
 
-                if (!FtpClient.FileExists(Path1))
+                if (!FtpClient.FileExists(FilePath))
                 {
                     return Array.Empty<byte>();
                 }
 
-                using (Stream ReadStream = FtpClient.OpenRead(Path1, FtpDataType.Binary))
+                using (Stream ReadStream = FtpClient.OpenRead(FilePath, FtpDataType.Binary))
                 {
                     byte[] Buffer = new byte[ReadStream.Length];
                     int Offset = 0;
@@ -483,7 +483,7 @@ namespace com.galnotia.sw.core.system.io
         {
             string Host = this.Host;
             string Port = this.Port;
-            string Path1 = System.IO.Path.Combine(this.Path, Path, FileName).Replace("\\", "/");
+            string FilePath = System.IO.Path.Combine(this.Path, Path, FileName).Replace("\\", "/");
             string Username = this.Username;
             string Password = this.Password;
             MemoryStream ReturnStream = new MemoryStream();
@@ -496,12 +496,12 @@ namespace com.galnotia.sw.core.system.io
                 FtpClient.Credentials = new NetworkCredential(Username, Password);
                 FtpClient.Connect();
 
-                if (!FtpClient.FileExists(Path1))
+                if (!FtpClient.FileExists(FilePath))
                 {
                     return ReturnStream;
                 }
 
-                using (Stream ReadStream = FtpClient.OpenRead(Path1, FtpDataType.Binary))
+                using (Stream ReadStream = FtpClient.OpenRead(FilePath, FtpDataType.Binary))
                 {
                     await ReadStream.CopyToAsync(ReturnStream);
                     ReturnStream.Seek(0, SeekOrigin.Begin);
@@ -517,7 +517,7 @@ namespace com.galnotia.sw.core.system.io
             {
                 string Host = this.Host;
                 string Port = this.Port;
-                string Path1 = System.IO.Path.Combine(this.Path, Path, FileName).Replace("\\", "/");
+                string FilePath = System.IO.Path.Combine(this.Path, Path, FileName).Replace("\\", "/");
                 string Username = this.Username;
                 string Password = this.Password;
                 MemoryStream ReturnStream = new MemoryStream();
@@ -527,12 +527,12 @@ namespace com.galnotia.sw.core.system.io
                     sftpClient.HostKeyReceived += CheckHostKey;
                     sftpClient.Connect();
 
-                    if (!sftpClient.Exists(Path1))
+                    if (!sftpClient.Exists(FilePath))
                     {
                         return ReturnStream.ToArray();
                     }
 
-                    sftpClient.DownloadFile(Path1, ReturnStream);
+                    sftpClient.DownloadFile(FilePath, ReturnStream);
 
                     sftpClient.Disconnect();
 
@@ -547,7 +547,7 @@ namespace com.galnotia.sw.core.system.io
             {
                 string Host = this.Host;
                 string Port = this.Port;
-                string Path1 = System.IO.Path.Combine(this.Path, Path, FileName).Replace("\\", "/");
+                string FilePath = System.IO.Path.Combine(this.Path, Path, FileName).Replace("\\", "/");
                 string Username = this.Username;
                 string Password = this.Password;
                 MemoryStream ReturnStream = new MemoryStream();
@@ -557,12 +557,12 @@ namespace com.galnotia.sw.core.system.io
                     sftpClient.HostKeyReceived += CheckHostKey;
                     sftpClient.Connect();
 
-                    if (!sftpClient.Exists(Path1))
+                    if (!sftpClient.Exists(FilePath))
                     {
                         return ReturnStream;
                     }
 
-                    sftpClient.DownloadFile(Path1, ReturnStream);
+                    sftpClient.DownloadFile(FilePath, ReturnStream);
                     ReturnStream.Seek(0, SeekOrigin.Begin);
 
                     sftpClient.Disconnect();
@@ -573,12 +573,12 @@ namespace com.galnotia.sw.core.system.io
 
         private async Task<byte[]> GetBytesFromLocalAsync(string FileName, string Path = "")
         {
-            string Path1 = System.IO.Path.Combine(this.Path, Path, FileName);
-            if (!new FileInfo(Path1).Exists)
+            string FilePath = System.IO.Path.Combine(this.Path, Path, FileName);
+            if (!new FileInfo(FilePath).Exists)
             {
                 return Array.Empty<byte>();
             }
-            using (var FileStream = new FileStream(Path1, FileMode.Open, FileAccess.Read, FileShare.Read))
+            using (var FileStream = new FileStream(FilePath, FileMode.Open, FileAccess.Read, FileShare.Read))
             {
                 byte[] Buffer = new byte[FileStream.Length];
                 await FileStream.ReadAsync(Buffer, 0, Buffer.Length);
@@ -590,15 +590,15 @@ namespace com.galnotia.sw.core.system.io
 
         private async Task<Stream> GetStreamFromLocalAsync(string FileName, string Path = "")
         {
-            string Path1 = System.IO.Path.Combine(this.Path, Path, FileName);
+            string FilePath = System.IO.Path.Combine(this.Path, Path, FileName);
             MemoryStream ReturnStream = new MemoryStream();
 
-            if (!new FileInfo(Path1).Exists)
+            if (!new FileInfo(FilePath).Exists)
             {
                 return ReturnStream;
             }
 
-            using (var FileStream = new FileStream(Path1, FileMode.Open, FileAccess.Read, FileShare.Read))
+            using (var FileStream = new FileStream(FilePath, FileMode.Open, FileAccess.Read, FileShare.Read))
             {
                 await FileStream.CopyToAsync(ReturnStream);
                 ReturnStream.Seek(0, SeekOrigin.Begin);
