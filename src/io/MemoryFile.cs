@@ -27,7 +27,7 @@ namespace com.galnotia.sw.core.system.io
         public static bool Write(string FileName, string Content)
         {
             Mutex Mutex = null;
-            StreamWriter sr = null;
+            StreamWriter sw = null;
             try
             {
                 if (
@@ -42,9 +42,9 @@ namespace com.galnotia.sw.core.system.io
                     // the content for Read. The map of an earlier Write is let go first, so that the
                     // new map is sized to this content.
                     if (Maps.TryRemove(FileName.ToLower(), out var OldMap)) OldMap.Dispose();
-                    sr = new StreamWriter((Maps[FileName.ToLower()] = MemoryMappedFile.CreateOrOpen(FileName.ToLower() + EXT_MMF, Encoding.UTF8.GetByteCount(Content) + 1)).CreateViewStream());
-                    sr.Write(Content + "\0");
-                    sr.Close();
+                    sw = new StreamWriter((Maps[FileName.ToLower()] = MemoryMappedFile.CreateOrOpen(FileName.ToLower() + EXT_MMF, Encoding.UTF8.GetByteCount(Content) + 1)).CreateViewStream());
+                    sw.Write(Content + "\0");
+                    sw.Close();
                 }
                 return true;
             }
@@ -59,8 +59,8 @@ namespace com.galnotia.sw.core.system.io
                     Mutex.ReleaseMutex();
                     Mutex.Dispose();
                 }
-                if (sr != null) {
-                    sr.Close(); sr.Dispose();
+                if (sw != null) {
+                    sw.Close(); sw.Dispose();
                 }
                 Mutex = null;
             }
