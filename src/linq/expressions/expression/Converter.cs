@@ -23,10 +23,8 @@ namespace com.galnotia.sw.core.system.linq.expressions.expression
         {
             return await Task.Run(async () =>
             {
-                var expr = Expression as Expression;
                 var settings = await GetDefaultSettings<T>();
-                string json = JsonConvert.SerializeObject(expr, settings);
-                return json;
+                return JsonConvert.SerializeObject(Expression, settings);
             });
         }
 
@@ -37,10 +35,8 @@ namespace com.galnotia.sw.core.system.linq.expressions.expression
         {
             return await Task.Run(async () =>
             {
-                string json = SerializedData;
                 var settings = await GetDefaultSettings<T>();
-                var expr = JsonConvert.DeserializeObject<Expression<Func<T, bool>>>(json, settings);
-                return expr;
+                return JsonConvert.DeserializeObject<Expression<Func<T, bool>>>(SerializedData, settings);
             });
         }
 
